@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using BepInEx;
 using HarmonyLib;
 using BepInEx.Logging;
+using UnityEngine.InputSystem;
 
 namespace NachoAchievementsGlobalSave
 {
@@ -165,6 +166,13 @@ namespace NachoAchievementsGlobalSave
             }
             
             Logger.LogInfo("Global Save loaded successfully.");
+        }
+
+        // F9 opens and closes the debug menu
+        private void Update()
+        {
+            if (Keyboard.current != null && Keyboard.current.f9Key.wasPressedThisFrame)
+                DebugMenu.ToggleDebugMenu();
         }
 
         // Generate save key based on Steam ID
