@@ -4,7 +4,8 @@ using UnityEngine;
 
 /// <summary>
 /// The host inside the test process: started once per run in an empty folder, because the
-/// plugin's state is static and Harmony's patches are process-wide.
+/// plugin's state is static and Harmony's patches are process-wide. The mod's data has 12
+/// achievements, a1 to a12, of which the first two are completed.
 /// </summary>
 public static class InProcess
 {
@@ -15,6 +16,7 @@ public static class InProcess
         if (_host != null) return;
         var root = Directory.CreateTempSubdirectory("nacho-inprocess").FullName;
         Directory.SetCurrentDirectory(root);
+        HostProcess.WriteModData(root, 12, completed: 2);
         _host = new Host();
     }
 
