@@ -83,7 +83,7 @@ namespace UnityEngine.InputSystem
         internal static void EndFrame()
         {
             foreach (var button in ButtonControl.All) button.EndFrame();
-            foreach (var axis in new[] { Mouse.current.delta.x, Mouse.current.delta.y, Mouse.current.scroll.x, Mouse.current.scroll.y })
+            foreach (var axis in new[] { Mouse.current.delta.x, Mouse.current.delta.y, Mouse.current.scroll.y })
                 axis.Set(0f);
         }
     }

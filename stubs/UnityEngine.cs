@@ -284,7 +284,6 @@ namespace UnityEngine
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
         public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
-        public override string ToString() => $"({x:F1}, {y:F1})";
     }
 
     public struct Vector3
