@@ -97,7 +97,6 @@ public class MenuTests : IDisposable
         var bar = Centre(Panel + "ScrollbarBg");
         Run(Mouse(bar + new Vector2(0f, 240f)), "down leftButton", Mouse(bar + new Vector2(0f, 500f)));
         Assert.Equal(220f, CardY(0));
-        Run("up leftButton");
     }
 
     [Fact]
