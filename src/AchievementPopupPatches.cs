@@ -439,7 +439,7 @@ namespace NachoAchievementsGlobalSave
                     // Eased with overshoot, so the box dips slightly past -20 before settling.
                     float slideInProgress = Mathf.Clamp01(_timer / slideInDuration);
                     float easeOut = EaseOutBack(slideInProgress);
-                    float y = Mathf.Lerp(startY, targetY, easeOut);
+                    float y = Mathf.LerpUnclamped(startY, targetY, easeOut);
                     _rect.anchoredPosition = new Vector2(0f, y);
                     
                     if (slideInProgress >= 1f)
@@ -465,7 +465,7 @@ namespace NachoAchievementsGlobalSave
                 case AnimState.SlideOut:
                     float slideOutProgress = Mathf.Clamp01(_timer / slideOutDuration);
                     float easeIn = EaseInBack(slideOutProgress);
-                    float outY = Mathf.Lerp(targetY, startY, easeIn);
+                    float outY = Mathf.LerpUnclamped(targetY, startY, easeIn);
                     _rect.anchoredPosition = new Vector2(0f, outY);
                     
                     // The CanvasGroup is added on the first slide-out frame so the whole popup

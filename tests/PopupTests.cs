@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
 using Xunit;
 using static HostProcess;
 
@@ -38,5 +41,17 @@ public class PopupTests
     public void AKeyTheModDoesNotDefineShowsTheKeyItself()
     {
         Assert.Contains("AchievementName \"no_such_id\"", Shows(Run(NewGameFolder(), "unlock no_such_id", "show"))[0]);
+    }
+
+    [Fact]
+    public void ThePopupOvershootsItsPlaceOnTheWayInAndDipsBelowItBeforeLeaving()
+    {
+        InProcess.Run("unlock no_such_id");
+        var popup = (RectTransform)InProcess.Find("AchievementsCanvas/EnhancedAchievementPopup");
+        var heights = new List<float>();
+        for (int frame = 0; frame < 5 * 60; frame++) { Engine.RunFrame(); heights.Add(popup.anchoredPosition.y); }
+
+        Assert.True(heights.Take(24).Min() < -30f, "slide-in stops at its place");
+        Assert.True(heights.Skip(4 * 60).Min() < -30f, "slide-out leaves with no dip");
     }
 }
