@@ -340,7 +340,7 @@ namespace UnityEngine
         public const float PI = (float)Math.PI;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+        public static float Lerp(float a, float b, float t) => LerpUnclamped(a, b, Clamp01(t));
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Pow(float f, float p) => (float)Math.Pow(f, p);
