@@ -331,8 +331,8 @@ namespace NachoAchievementsGlobalSave
                     // After the in-memory change, the other add-on's WriteAchievements is called
                     // by reflection to save it. When the type or method cannot be found, nothing
                     // is written and no error is logged.
-                    var jsonType = AccessTools.TypeByName("NachoAchievements.NachoAchievements");
-                    var writeMethod = AccessTools.Method(jsonType, "WriteAchievements");
+                    var nachoType = AccessTools.TypeByName("NachoAchievements.NachoAchievements");
+                    var writeMethod = AccessTools.Method(nachoType, "WriteAchievements");
                     writeMethod?.Invoke(null, null);
                 }
             }
@@ -364,8 +364,8 @@ namespace NachoAchievementsGlobalSave
                 // is static, but the line shows only if the panel is opened again. OpenDebugMenu
                 // clears the list, so in practice the message reaches only the plugin logger.
                 CloseDebugMenu();
-                var jsonType = AccessTools.TypeByName("NachoAchievements.NachoAchievements");
-                var createMethod = AccessTools.Method(jsonType, "CreateAchievementCards");
+                var nachoType = AccessTools.TypeByName("NachoAchievements.NachoAchievements");
+                var createMethod = AccessTools.Method(nachoType, "CreateAchievementCards");
                 createMethod?.Invoke(null, null);
                 AddLog("도전과제 메뉴 열기 시도");
             }
