@@ -277,8 +277,7 @@ namespace NachoAchievementsGlobalSave
             // 배지 이미지가 있으면 사용, 없으면 트로피 색상
             if (_currentBadgeIndex > 0 && MenuPatches.HasBadgeSprite(_currentBadgeIndex))
             {
-                var badgeSprite = MenuPatches.GetBadgeSprite(_currentBadgeIndex);
-                iconImage.sprite = badgeSprite;
+                iconImage.sprite = MenuPatches.GetBadgeSprite(_currentBadgeIndex);
                 iconImage.preserveAspect = true;
                 iconImage.color = Color.white;
             }
@@ -295,7 +294,7 @@ namespace NachoAchievementsGlobalSave
             iconRect.sizeDelta = new Vector2(90f, 90f);
 
             // 회전/바운스 애니메이션
-            var bouncer = icon.AddComponent<BadgeBounceAnimator>();
+            icon.AddComponent<BadgeBounceAnimator>();
 
             // 타이틀
             var title = new GameObject("Title");

@@ -260,7 +260,7 @@ namespace NachoAchievementsGlobalSave
                     return;
 
                 var achievementsObj = AchievementsField.GetValue(null);
-                var achievements = achievementsObj as System.Collections.Generic.Dictionary<string, System.Collections.Generic.Dictionary<string, string>>;
+                var achievements = achievementsObj as Dictionary<string, Dictionary<string, string>>;
 
                 if (achievements == null || achievements.Count == 0)
                     return;

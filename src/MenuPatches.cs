@@ -223,20 +223,18 @@ namespace NachoAchievementsGlobalSave
                 
                 // Create texture and load image
                 Texture2D tex = new Texture2D(2, 2);
-                bool loaded = UnityEngine.ImageConversion.LoadImage(tex, fileData);
+                bool loaded = ImageConversion.LoadImage(tex, fileData);
                 
                 if (loaded)
                 {
                     tex.filterMode = FilterMode.Bilinear;
                     
                     // Create sprite from texture
-                    Sprite sprite = Sprite.Create(
+                    return Sprite.Create(
                         tex, 
                         new Rect(0, 0, tex.width, tex.height), 
                         new Vector2(0.5f, 0.5f)
                     );
-                    
-                    return sprite;
                 }
             }
             catch { }
@@ -266,7 +264,7 @@ namespace NachoAchievementsGlobalSave
                         _gameFont = fontField.GetValue(null) as TMP_FontAsset;
                         if (_gameFont != null)
                         {
-                            GlobalSavePlugin.Logger.LogInfo($"Using NachoAchievements font");
+                            GlobalSavePlugin.Logger.LogInfo("Using NachoAchievements font");
                             return;
                         }
                     }
@@ -451,8 +449,7 @@ namespace NachoAchievementsGlobalSave
                     var tmpObj = _tmpField.GetValue(null);
                     if (tmpObj != null)
                     {
-                        var unityObj = tmpObj as UnityEngine.Object;
-                        UnityEngine.Object.Destroy(unityObj);
+                        UnityEngine.Object.Destroy(tmpObj as UnityEngine.Object);
                         // The static field is nulled after destroy, so the next frame does not
                         // find a destroyed object.
                         _tmpField.SetValue(null, null);
@@ -1048,7 +1045,7 @@ namespace NachoAchievementsGlobalSave
                 else
                 {
                     // Show symbol for pending achievements or if no badge
-                    var iconInner = CreatePanel(iconBg.transform, "IconInner",
+                    CreatePanel(iconBg.transform, "IconInner",
                         Vector2.zero, new Vector2(65, 65), 
                         isCompleted ? new Color(0.2f, 0.15f, 0.05f, 1f) : new Color(0.25f, 0.25f, 0.28f, 1f));
                     
