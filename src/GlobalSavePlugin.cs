@@ -44,7 +44,7 @@ namespace NachoAchievementsGlobalSave
             Logger = base.Logger;
             _harmony = new Harmony(GUID);
 
-            Logger.LogInfo("Initializing Global Save Add-on v2.3.0 (Steam ID Mode)...");
+            Logger.LogInfo($"Initializing Global Save Add-on v{VERSION} (Steam ID Mode)...");
 
             // 1. Find the NachoAchievements assembly to reflect its internal fields
             Type nachoType = AccessTools.TypeByName("NachoAchievements.NachoAchievements");
