@@ -1,5 +1,5 @@
-// Stand-in for the BepInEx loader: the plugin attributes, BaseUnityPlugin with its Logger and
-// Config, and a ManualLogSource that prints each line on standard output.
+// Stand-in for the BepInEx loader: the plugin attributes, BaseUnityPlugin with its Logger, and a
+// ManualLogSource that prints each line on standard output.
 using System;
 using System.Reflection;
 using UnityEngine;
@@ -28,11 +28,9 @@ namespace BepInEx
         {
             var info = GetType().GetCustomAttribute<BepInPlugin>();
             Logger = new Logging.ManualLogSource(info?.Name ?? GetType().Name);
-            Config = new Configuration.ConfigFile();
         }
 
         protected Logging.ManualLogSource Logger { get; }
-        public Configuration.ConfigFile Config { get; }
     }
 }
 
@@ -50,9 +48,4 @@ namespace BepInEx.Logging
 
         void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
     }
-}
-
-namespace BepInEx.Configuration
-{
-    public class ConfigFile { }
 }
